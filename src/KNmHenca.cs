@@ -48,10 +48,10 @@ namespace KNmHencaBD
             // a communication error and cannot carry another call.
             Set_Appserver(g_valueA, g_valueB);
             // Login replays the arguments saved by the last ProgramLogin call, so a reconnect logs
-            // in with the same data the client first sent. A return of 1 means the login failed
-            // and the service text is raised as a COM error. A communication or timeout failure
-            // inside ProgramLogin returns 0, so that case passes through here silently.
-            if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) == 1) throw new System.Runtime.InteropServices.COMException(g_Txterror);
+            // in with the same data the client first sent. Any return but 1 (a refused login, or
+            // a communication or timeout failure inside ProgramLogin, which returns 0) means the
+            // login failed, and the service text is raised as a COM error.
+            if (ProgramLogin(g_data_in, out g_data_out, out g_Txterror) != 1) throw new System.Runtime.InteropServices.COMException(g_Txterror);
         }
         #endregion
         public KNmHenca()
