@@ -23,12 +23,18 @@ namespace KNmHencaServer
         const string FaultAction = "http://www.w3.org/2005/08/addressing/soap/fault";
         const string ContentType = "application/soap+msbinsession1";
 
-        static readonly Dictionary<string, MethodInfo> operations = new Dictionary<string, MethodInfo>();
+        /// <summary>
+        /// Each operation of the contract and its reply action, by its request action.
+        /// </summary>
+        static readonly Dictionary<string, (MethodInfo Method, string ReplyAction)> operations = new Dictionary<string, (MethodInfo, string)>();
 
         static KNmHencaHost()
         {
             foreach (MethodInfo m in typeof(IKNmHencaWCF).GetMethods())
-                operations[m.GetCustomAttribute<OperationContractAttribute>().Action] = m;
+            {
+                OperationContractAttribute contract = m.GetCustomAttribute<OperationContractAttribute>();
+                operations[contract.Action] = (m, contract.ReplyAction);
+            }
         }
 
         private readonly int port;
@@ -151,7 +157,7 @@ namespace KNmHencaServer
             Message reply;
             try
             {
-                MethodInfo m = operations[request.Headers.Action];
+                (MethodInfo m, string replyAction) = operations[request.Headers.Action];
                 ParameterInfo[] ps = m.GetParameters();
                 object[] args = new object[ps.Length];
                 using (XmlDictionaryReader r = request.GetReaderAtBodyContents())
@@ -163,7 +169,7 @@ namespace KNmHencaServer
                 object result;
                 try { result = m.Invoke(service, args); }
                 catch (TargetInvocationException e) { throw e.InnerException; }
-                reply = Message.CreateMessage(request.Version, m.GetCustomAttribute<OperationContractAttribute>().ReplyAction, new Body(w =>
+                reply = Message.CreateMessage(request.Version, replyAction, new Body(w =>
                 {
                     w.WriteStartElement(m.Name + "Response", Ns);
                     if (m.ReturnType != typeof(void)) Serializer(m.ReturnType, m.Name + "Result").WriteObject(w, result);
