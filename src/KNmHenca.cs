@@ -61,10 +61,10 @@ namespace KNmHencaBD
         #region IAppServer Members
 
         /// <summary>
-        /// Forwards a delta to the service. On a communication or timeout error it reconnects, logs
-        /// in again and retries exactly once; a second failure escapes as a plain .NET exception. A
-        /// null result is returned as DBNull so the COM caller gets an empty variant rather than
-        /// nothing.
+        /// Forwards a delta to the service. On a communication or timeout error it reconnects and
+        /// logs in again, but does not send the delta again, since it may already have been applied;
+        /// the failure is raised as a COM error. A null result is returned as DBNull so the COM
+        /// caller gets an empty variant rather than nothing.
         /// </summary>
         public object AS_ApplyUpdates(string ProviderName, object Delta, int MaxErrors, out int ErrorCount, ref object OwnerData)
         {
@@ -88,30 +88,12 @@ namespace KNmHencaBD
             catch (CommunicationException CEe)
             {
                 InicializaServer();
-                object AS_ApplyUpdates;
-                AS_ApplyUpdates = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (AS_ApplyUpdates == null)
-                {
-                    return DBNull.Value;
-                }
-                else
-                {
-                    return AS_ApplyUpdates;
-                }
+                throw new System.Runtime.InteropServices.COMException(CEe.GetType().FullName + CEe.Message);
             }
             catch (TimeoutException Te)
             {
                 InicializaServer();
-                object AS_ApplyUpdates;
-                AS_ApplyUpdates = com.AS_ApplyUpdates(ProviderName, Delta, MaxErrors, out ErrorCount, ref OwnerData);
-                if (AS_ApplyUpdates == null)
-                {
-                    return DBNull.Value;
-                }
-                else
-                {
-                    return AS_ApplyUpdates;
-                }
+                throw new System.Runtime.InteropServices.COMException(Te.GetType().FullName + Te.Message);
             }
             catch (Exception e)
             {
@@ -377,8 +359,8 @@ namespace KNmHencaBD
             g_valueA = valueA;
             g_valueB = valueB;
 
-            // The new channel replaces the previous one without closing it. Calling this again
-            // therefore leaves the old channel to the runtime.
+            // The previous channel, faulted or not, is aborted so that its connection is released.
+            if (com != null) ((ICommunicationObject)com).Abort();
             com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmHencaWCF>(valueA, valueB).Channel;
         }
 
@@ -540,9 +522,9 @@ namespace KNmHencaBD
         }
 
         /// <summary>
-        /// Communication and timeout errors reconnect, log in again and rerun the statement once.
-        /// The statement may therefore run twice if the first attempt reached the server before the
-        /// failure.
+        /// Communication and timeout errors reconnect and log in again, but do not rerun the
+        /// statement, since it may already have run on the server; the failure is raised as a COM
+        /// error.
         /// </summary>
         public int EjecutarSQL(object pDataIN, out object pDataOUT, out string pStError)
         {
@@ -563,20 +545,12 @@ namespace KNmHencaBD
             catch (CommunicationException ex)
             {
                 InicializaServer();
-                object[] pDataIN2 = (object[])(pDataIN);
-                object[] pDataOUT2;
-                int pro = com.EjecutarSQL(pDataIN2, out pDataOUT2, out pStError);
-                pDataOUT = pDataOUT2;
-                return pro;
+                throw new System.Runtime.InteropServices.COMException(ex.GetType().FullName + "  " + ex.Message);
             }
             catch (TimeoutException te)
             {
                 InicializaServer();
-                object[] pDataIN2 = (object[])(pDataIN);
-                object[] pDataOUT2;
-                int pro = com.EjecutarSQL(pDataIN2, out pDataOUT2, out pStError);
-                pDataOUT = pDataOUT2;
-                return pro;
+                throw new System.Runtime.InteropServices.COMException(te.GetType().FullName + "  " + te.Message);
             }
             catch (Exception e)
             {

@@ -3,7 +3,10 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.InteropServices;
+using System.Threading;
+using System.Threading.Tasks;
 using KNmHencaBD;
+using Microsoft.Data.Sqlite;
 using KNmHencaServer;
 using Xunit;
 
@@ -49,6 +52,28 @@ namespace KNmHencaBD.Tests
             host.Stop();
             host = new KNmHencaHost(port, db);
             host.Start();
+        }
+
+        /// <summary>
+        /// Starts call while the database is locked, so that its request waits in the server,
+        /// recycles the server meanwhile, then lets the waiting request run and gives the call's
+        /// exception.
+        /// </summary>
+        private Exception RecycleWhileWaiting(Action call)
+        {
+            Task running;
+            using (SqliteConnection con = new SqliteConnection("Data Source=" + db))
+            {
+                con.Open();
+                using (con.BeginTransaction())
+                {
+                    running = Task.Run(call);
+                    Thread.Sleep(1000);
+                    Restart();
+                }
+            }
+            Thread.Sleep(1000);
+            return Record.Exception(() => running.GetAwaiter().GetResult());
         }
 
         private int Login(string password, out object data, out string error)
@@ -223,7 +248,7 @@ namespace KNmHencaBD.Tests
         }
 
         [Fact]
-        public void ServerRecycle_ReconnectsAndLogsInAgain_ButNotForAS_Execute()
+        public void ServerRecycle_ReconnectsAndLogsInAgain_ButSendsNoWriteTwice()
         {
             LoginWithClients();
             Restart();
@@ -231,8 +256,11 @@ namespace KNmHencaBD.Tests
             Records(null, ref pars, -1, out int recsOut);
             Assert.Equal(3, recsOut);
 
-            Restart();
-            Assert.Equal(3, Sql("SELECT * FROM CLIENTES").Length);
+            // The write reached the server before the recycle, so it runs there once and the
+            // client, logged in again, reports the failure.
+            Assert.IsType<COMException>(RecycleWhileWaiting(() => k.EjecutarSQL(new object[] { "INSERT INTO CLIENTES (NOMBRE) VALUES ('Rosa')" }, out _, out _)));
+            Assert.IsType<COMException>(RecycleWhileWaiting(() => k.AS_ApplyUpdates("CLIENTES", new object[] { new object[] { null, "Juan" } }, -1, out _, ref owner)));
+            Assert.Equal(2, Sql("SELECT * FROM CLIENTES WHERE NOMBRE IN ('Rosa', 'Juan')").Length);
 
             Restart();
             pars = 1;
