@@ -49,18 +49,21 @@ namespace KNmHencaBD.Tests
 
         private void Restart()
         {
+            KNmHencaHost next = new KNmHencaHost(port, db);
             host.Stop();
-            host = new KNmHencaHost(port, db);
+            host = next;
             host.Start();
         }
 
         /// <summary>
-        /// Starts call while the database is locked, so that its request waits in the server,
-        /// recycles the server meanwhile, then lets the waiting request run and gives the call's
-        /// exception.
+        /// Reads first, which logs in again if the last recycle left no session, then starts call
+        /// while the database is locked, so that its request waits in the server, recycles the
+        /// server meanwhile, then lets the waiting request run and gives the call's exception.
         /// </summary>
         private Exception RecycleWhileWaiting(Action call)
         {
+            object pars = "";
+            Records(null, ref pars, -1, out _);
             Task running;
             using (SqliteConnection con = new SqliteConnection("Data Source=" + db))
             {
@@ -260,7 +263,9 @@ namespace KNmHencaBD.Tests
             // client, logged in again, reports the failure.
             Assert.IsType<COMException>(RecycleWhileWaiting(() => k.EjecutarSQL(new object[] { "INSERT INTO CLIENTES (NOMBRE) VALUES ('Rosa')" }, out _, out _)));
             Assert.IsType<COMException>(RecycleWhileWaiting(() => k.AS_ApplyUpdates("CLIENTES", new object[] { new object[] { null, "Juan" } }, -1, out _, ref owner)));
-            Assert.Equal(2, Sql("SELECT * FROM CLIENTES WHERE NOMBRE IN ('Rosa', 'Juan')").Length);
+            pars = "";
+            Records("SELECT * FROM CLIENTES WHERE NOMBRE IN ('Rosa', 'Juan')", ref pars, -1, out recsOut);
+            Assert.Equal(2, recsOut);
 
             Restart();
             pars = 1;
