@@ -18,7 +18,7 @@ namespace KNmHencaBD
         /// Must be called before any other member, since every call goes through the channel it
         /// creates.
         /// </summary>
-        void Set_Appserver(string valueA, string valueB);
+        void Set_Appserver(string pStDireccion, string pStServicio);
 
         int ProgramLogin(object p_data_in, out object p_data_out, out string p_txtError);
 

@@ -34,8 +34,8 @@ namespace KNmHencaBD
         /// Endpoint arguments from the last Set_Appserver call, kept so the channel can be
         /// recreated without the client's help.
         /// </summary>
-        private string g_valueA;
-        private string g_valueB;
+        private string g_Direccion;
+        private string g_Servicio;
         /// <summary>
         /// Rebuilds the channel from the last Set_Appserver arguments and logs in again. It must
         /// run after both Set_Appserver and ProgramLogin have been called at least once. Before
@@ -46,7 +46,7 @@ namespace KNmHencaBD
         {
             // The channel is rebuilt before login because the old session channel is faulted after
             // a communication error and cannot carry another call.
-            Set_Appserver(g_valueA, g_valueB);
+            Set_Appserver(g_Direccion, g_Servicio);
             // Login replays the arguments saved by the last ProgramLogin call, so a reconnect logs
             // in with the same data the client first sent. Any return but 1 (a refused login, or
             // a communication or timeout failure inside ProgramLogin, which returns 0) means the
@@ -354,14 +354,14 @@ namespace KNmHencaBD
         #region ICOM Functions
 
         // FUNCION PARA INICIALIZAR IIS
-        public void Set_Appserver(string valueA, string valueB)
+        public void Set_Appserver(string pStDireccion, string pStServicio)
         {
-            g_valueA = valueA;
-            g_valueB = valueB;
+            g_Direccion = pStDireccion;
+            g_Servicio = pStServicio;
 
             // The previous channel, faulted or not, is aborted so that its connection is released.
             if (com != null) ((ICommunicationObject)com).Abort();
-            com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmHencaWCF>(valueA, valueB).Channel;
+            com = new KactusDiscovery.ServiceWrapper<ServiceReference.IKNmHencaWCF>(pStDireccion, pStServicio).Channel;
         }
 
         public System.DateTime BuscarFechaServidor()
