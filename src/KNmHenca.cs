@@ -261,7 +261,6 @@ namespace KNmHencaBD
             try
             {
                 com.AS_Execute(ProviderName, CommandText, ref Params, ref OwnerData);
-                return;
             }
             catch (FaultException ex)
             {
@@ -473,9 +472,7 @@ namespace KNmHencaBD
         {
             try
             {
-                object[] pDataIN2 = (object[])(pDataIN);
-                int pro = com.GenerarRMT(pDataIN2);
-                return pro;
+                return com.GenerarRMT((object[])pDataIN);
             }
             catch (FaultException ex)
             {
@@ -499,9 +496,7 @@ namespace KNmHencaBD
         {
             try
             {
-
-                object[] pDataIN2 = (object[])(pDataIN);
-                com.AsignaEmpresa(pDataIN2);
+                com.AsignaEmpresa((object[])pDataIN);
             }
             catch (FaultException ex)
             {
